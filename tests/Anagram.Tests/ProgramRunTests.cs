@@ -1,0 +1,121 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Anagram;
+using Xunit;
+
+// Starts meternoisefloor.dll as its users do, in a fresh working folder, against the
+// VISA and meter stand-in compiled into it.
+public class ProgramRun
+{
+    public static readonly string ProgramPath = typeof(Program).Assembly.Location;
+
+    public readonly string Output;
+    public readonly string Folder;
+
+    public ProgramRun(params string[] args)
+    {
+        Folder = Directory.CreateTempSubdirectory("meternoisefloor").FullName;
+        ProcessStartInfo start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            WorkingDirectory = Folder,
+            RedirectStandardOutput = true
+        };
+        start.ArgumentList.Add(ProgramPath);
+        foreach (string arg in args)
+            start.ArgumentList.Add(arg);
+
+        using (Process process = Process.Start(start))
+        {
+            Output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+        }
+    }
+
+    public string[] CsvFiles()
+    {
+        return Directory.GetFiles(Folder, "meter noise results - *.csv");
+    }
+}
+
+public class BenchRun : ProgramRun
+{
+    public BenchRun()
+        : base("/SINGLERANGE=10", "/NPLC100=FALSE", "/MAXSAMPLES=5", "/MEAN=TRUE", "/TITLE=bench")
+    {
+    }
+}
+
+// All runs are in this one class so that they never overlap: the log file is named to the second.
+public class ProgramRunTests : IClassFixture<BenchRun>
+{
+    private readonly BenchRun bench;
+
+    public ProgramRunTests(BenchRun bench)
+    {
+        this.bench = bench;
+    }
+
+    [Fact]
+    public void HelpListsEachParameterAndTheExamples()
+    {
+        ProgramRun help = new ProgramRun("/?");
+
+        FieldInfo[] fields = typeof(Program.UserParameters).GetFields();
+        string[] helpStrings = new Program.UserParameterHelp().helpStrings;
+        Assert.Equal(fields.Length, helpStrings.Length);
+        for (int i = 0; i < fields.Length; i++)
+            Assert.Contains(" " + fields[i].Name + " - " + helpStrings[i] + "\n", help.Output);
+        Assert.Contains("Examples:", help.Output);
+        Assert.DoesNotContain("Connection attempt", help.Output);
+    }
+
+    [Theory]
+    [InlineData("MAXSAMPLES=5", "invalid argument 'MAXSAMPLES=5'")]
+    [InlineData("/SAMPLES=5", "unknown parameter 'SAMPLES'")]
+    [InlineData("/MAXSAMPLES=five", "invalid value 'FIVE' for argument 'MAXSAMPLES'")]
+    public void BadArgumentsAreRefusedWithTheHelp(string argument, string message)
+    {
+        ProgramRun run = new ProgramRun("/SINGLERANGE=10", argument);
+
+        Assert.Contains("*** Exception - " + message + " ***", run.Output);
+        Assert.Contains("Parameters:", run.Output);
+        Assert.DoesNotContain("Connection attempt", run.Output);
+        Assert.Empty(run.CsvFiles());
+    }
+
+    [Fact]
+    public void RunWritesTheResultsCsv()
+    {
+        string[] ending = bench.Output.TrimEnd().Split('\n').TakeLast(2).ToArray();
+        Assert.EndsWith("*** Connection closed ***", ending[0]);
+        Assert.EndsWith("*** meter noise floor calculation ended ***", ending[1]);
+
+        string csv = Assert.Single(bench.CsvFiles());
+        string[] lines = File.ReadAllLines(csv);
+        Assert.Equal("BENCH", lines[0]);
+        foreach (string table in new[] { "mean (ppm)", "sd (ppm)" })
+        {
+            int at = Array.IndexOf(lines, table);
+            Assert.Equal("nplc,0.01,0.1,1,10", lines[at + 1]);
+            string[] cells = lines[at + 2].Split(',');
+            Assert.Equal("10V", cells[0]);
+            Assert.Equal(4, cells.Skip(1).Count(cell => double.TryParse(cell, out _)));
+        }
+    }
+
+    [Fact]
+    public void RunWritesItsLogBesideTheProgram()
+    {
+        string time = Path.GetFileNameWithoutExtension(Assert.Single(bench.CsvFiles())).Substring("meter noise results - ".Length);
+        string log = Path.Combine(Path.GetDirectoryName(ProgramRun.ProgramPath), "meternoisefloor - " + time + ".log");
+
+        string[] lines = File.ReadAllLines(log);
+        Assert.Contains("user parameters are '/SINGLERANGE=10 /NPLC100=FALSE /MAXSAMPLES=5 /MEAN=TRUE /TITLE=bench'", lines[1]);
+        Assert.EndsWith("*** meter noise floor calculation ended ***", lines.Last());
+        foreach (string line in lines)
+            Assert.Contains(line + "\n", bench.Output);
+    }
+}
