@@ -166,18 +166,18 @@ namespace Anagram
             }
 
             /// <summary>
-            /// The key rounds to two decimals, so it must match the "0.##" formatting used for
-            /// FormatStats lookups and for the meter's NPLC command. Any NPLC that differs only
-            /// below 0.01 would share a key, for example 0.001 and 0.002 both become "0".
+            /// The key rounds the NPLC to three decimals, so it must match the "0.###" formatting
+            /// used for FormatStats lookups and for the meter's NPLC command. Every NPLC setting
+            /// down to 0.001 gets a key of its own.
             /// </summary>
             public string Key()
             {
-                return string.Format("{0:0.##}", range) + "/" + string.Format("{0:0.##}", nplc);
+                return string.Format("{0:0.##}", range) + "/" + string.Format("{0:0.###}", nplc);
             }
 
             public static string Key(double range, double nplc)
             {
-                return string.Format("{0:0.##}", range) + "/" + string.Format("{0:0.##}", nplc);
+                return string.Format("{0:0.##}", range) + "/" + string.Format("{0:0.###}", nplc);
             }
         }
 
@@ -791,7 +791,7 @@ namespace Anagram
             else
                 Command(DMM, "DCV " + String.Format("{0:0.##}", thisResult.range), false);
 
-            Command(DMM, "NPLC " + String.Format("{0:0.##}", thisResult.nplc), false);
+            Command(DMM, "NPLC " + String.Format("{0:0.###}", thisResult.nplc), false);
             Command(DMM, "AZERO " + (userParameters.AUTOZERO == true ? "ON" : "OFF"), false);
             Command(DMM, "NRDGS 1,LINE", false);
 

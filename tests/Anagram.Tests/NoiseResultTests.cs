@@ -1,3 +1,4 @@
+using System.Linq;
 using Anagram;
 using Xunit;
 
@@ -20,5 +21,9 @@ public class NoiseResultTests
 
         Assert.Equal("10/0.1", result.Key());
         Assert.Equal(result.Key(), Program.NoiseResult.Key(10, 0.1));
+
+        // NPLC settings down to 0.001 each get a key of their own.
+        double[] smallNplcs = { 0.001, 0.002, 0.005, 0.01 };
+        Assert.Equal(smallNplcs.Length, smallNplcs.Select(nplc => Program.NoiseResult.Key(10, nplc)).Distinct().Count());
     }
 }
