@@ -354,19 +354,19 @@ namespace Anagram
 
             log.Write("");
             log.Write("Examples:");
-            log.Write("   (no parameters) - runs for 10 minutes total with NPLCs from 0.1 to 100");
+            log.Write("   (no parameters) - runs for 10 minutes total with NPLCs from 0.01 to 100");
             log.Write("   /MAXSAMPLES=100 - runs 100 samples per range/nplc combination");
             log.Write("   /MAXTIME=1:00:00 - runs for 1 hour target time");
-            log.Write("   /ALLNPLC - runs all NPLC combinations from 0.001 to 1,000");
-            log.Write("   /NPLC5S - includes NPLC combinations 0.05, 0.5, 5 etc");
-            log.Write("   /NPLC2S - includes NPLC combinations 0.02, 0.05, 0.2, 0.5, 2, 5 etc");
+            log.Write("   /ALLNPLC=TRUE - runs all NPLC combinations from 0.001 to 1,000");
+            log.Write("   /NPLC5S=TRUE - includes NPLC combinations 0.05, 0.5, 5 etc");
+            log.Write("   /NPLC2S=TRUE - includes NPLC combinations 0.02, 0.05, 0.2, 0.5, 2, 5 etc");
             log.Write("   /SINGLENPLC=1 /SINGLERANGE=10 - runs for one range/NPLC combination only");
             log.Write("");
             log.Write("   Calculations will run for a fixed number of samples per range/nplc combination or");
             log.Write("   for a specified target time (whichever is the shorter).");
             log.Write("   A log file is produced in the same directory as this executable and named");
             log.Write("   'meternoisefloor - [date] [time].log'");
-            log.Write("   Results are written out periodically as 'meternoisefloor - [date] [time].csv'");
+            log.Write("   Results are written out periodically as 'meter noise results - [date] [time].csv'");
             log.Write("");
         }
 

@@ -68,8 +68,18 @@ public class ProgramRunTests : IClassFixture<BenchRun>
         Assert.Equal(fields.Length, helpStrings.Length);
         for (int i = 0; i < fields.Length; i++)
             Assert.Contains(" " + fields[i].Name + " - " + helpStrings[i] + "\n", help.Output);
-        Assert.Contains("Examples:", help.Output);
+        Assert.Contains("Results are written out periodically as 'meter noise results - [date] [time].csv'", help.Output);
         Assert.DoesNotContain("Connection attempt", help.Output);
+
+        // Every example, typed as shown, is taken: the "/?" after them is reached only when
+        // the parser accepts each argument before it.
+        string[] examples = help.Output.Split('\n').SkipWhile(line => line.EndsWith("Examples:") == false)
+            .Select(line => line.Substring(Math.Min(line.Length, 9)).Trim()).Where(line => line.StartsWith("/")).ToArray();
+        Assert.Equal(6, examples.Length);
+        string[] exampleArguments = examples.SelectMany(line => line.Substring(0, line.IndexOf(" - ")).Split(' ')).ToArray();
+        ProgramRun examplesRun = new ProgramRun(exampleArguments.Append("/?").ToArray());
+        Assert.DoesNotContain("Exception", examplesRun.Output);
+        Assert.Contains("Examples:", examplesRun.Output);
     }
 
     [Theory]
