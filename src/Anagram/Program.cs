@@ -544,7 +544,7 @@ namespace Anagram
                         log.Write("this is greater than the user-specified allowed time of " + userParameters.MAXTIME);
 
                     // Derives the per-combination sample count from MAXTIME, and when both limits
-                    // are set it overwrites the MAXSAMPLES count. Example: 600s / (1.8s per nplc
+                    // are set the smaller count wins. Example: 600s / (1.8s per nplc
                     // pass * 5 ranges * 1.1 slack) gives floor(60.6) = 60 samples per combination.
                     // If that floor comes out as 0, it is raised to 1 so every combination still
                     // gets measured.
@@ -554,7 +554,8 @@ namespace Anagram
 
                     log.Write("MAXTIME of " + userParameters.MAXTIME + " implies " + noOfIterationRequired + " iterations");
 
-                    targetNoOfSamples = noOfIterationRequired;
+                    if (userParameters.MAXSAMPLES == null || noOfIterationRequired < targetNoOfSamples)
+                        targetNoOfSamples = noOfIterationRequired;
                 }
 
                 DateTime lastResultTime = DateTime.Now;

@@ -117,6 +117,14 @@ public class ProgramRunTests : IClassFixture<BenchRun>
     }
 
     [Fact]
+    public void MaxSamplesWinsOverALongerMaxTime()
+    {
+        ProgramRun run = new ProgramRun("/SINGLENPLC=0.1", "/SINGLERANGE=10", "/MAXSAMPLES=3", "/MAXTIME=0:00:10");
+
+        Assert.Contains("actual iterations,3", File.ReadAllLines(Assert.Single(run.CsvFiles())));
+    }
+
+    [Fact]
     public void RunWritesItsLogBesideTheProgram()
     {
         string time = Path.GetFileNameWithoutExtension(Assert.Single(bench.CsvFiles())).Substring("meter noise results - ".Length);
