@@ -21,6 +21,7 @@ public class ConsoleLog
 	{
 		if(file!=null)
 			file.Close();
+		file = null;
 	}
 	void OpenFile()
 	{

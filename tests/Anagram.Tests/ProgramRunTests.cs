@@ -125,6 +125,19 @@ public class ProgramRunTests : IClassFixture<BenchRun>
     }
 
     [Fact]
+    public void LogWritesAgainAfterClose()
+    {
+        ConsoleLog log = new ConsoleLog();
+        log.Write("before close");
+        log.Close();
+        log.Write("after close");
+        log.Close();
+
+        Assert.EndsWith(" after close", File.ReadAllLines(log.FileName).Last());
+        File.Delete(log.FileName);
+    }
+
+    [Fact]
     public void RunWritesItsLogBesideTheProgram()
     {
         string time = Path.GetFileNameWithoutExtension(Assert.Single(bench.CsvFiles())).Substring("meter noise results - ".Length);
