@@ -13,6 +13,9 @@ public static class visa32
     public const double ShortedInputOffsetVolts = 0.5e-6;
     public const double ShortedInputNoiseVolts = 1e-6;
 
+    // The mains frequency the meter measures: 50Hz, or the VISA_STUB_LINE_FREQUENCY variable's value.
+    private static readonly double lineFrequency = double.Parse(Environment.GetEnvironmentVariable("VISA_STUB_LINE_FREQUENCY") ?? "50", CultureInfo.InvariantCulture);
+
     private const string MeterResource = "GPIB0::22::INSTR";
     private const int ErrorResourceNotFound = -1;
 
@@ -51,7 +54,7 @@ public static class visa32
                 pendingAnswer = " 3.51000000E+01";
                 break;
             case "LINE?":
-                pendingAnswer = " 5.00000000E+01";
+                pendingAnswer = lineFrequency.ToString(" 0.00000000E+00", CultureInfo.InvariantCulture);
                 break;
             case "REV?":
                 pendingAnswer = "9,2";

@@ -430,9 +430,10 @@ namespace Anagram
                 ReadTemperature(DMM);
                 ReadLineFrequency(DMM);
 
-                // The line frequency feeds every timing calculation above, so an implausible
-                // reading stops the run before any measurement is made.
-                if (lineFrequency > 60 || lineFrequency < 40)
+                // The line frequency feeds every timing calculation above, so a reading outside
+                // 40Hz to 70Hz (50Hz or 60Hz mains and their drift) stops the run before any
+                // measurement is made.
+                if (lineFrequency > 70 || lineFrequency < 40)
                     throw new AnagramException("invalid line frequency '" + lineFrequency + "'");
 
                 Query(DMM, "REV?");

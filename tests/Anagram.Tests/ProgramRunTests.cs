@@ -16,6 +16,12 @@ public class ProgramRun
     public readonly string Folder;
 
     public ProgramRun(params string[] args)
+        : this(null, args)
+    {
+    }
+
+    // lineFrequency, when given, is the mains frequency that the stand-in meter measures.
+    public ProgramRun(string lineFrequency, string[] args)
     {
         Folder = Directory.CreateTempSubdirectory("meternoisefloor").FullName;
         ProcessStartInfo start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
@@ -23,6 +29,8 @@ public class ProgramRun
             WorkingDirectory = Folder,
             RedirectStandardOutput = true
         };
+        if (lineFrequency != null)
+            start.Environment["VISA_STUB_LINE_FREQUENCY"] = lineFrequency;
         start.ArgumentList.Add(ProgramPath);
         foreach (string arg in args)
             start.ArgumentList.Add(arg);
@@ -122,6 +130,14 @@ public class ProgramRunTests : IClassFixture<BenchRun>
         ProgramRun run = new ProgramRun("/SINGLENPLC=0.1", "/SINGLERANGE=10", "/MAXSAMPLES=3", "/MAXTIME=0:00:10");
 
         Assert.Contains("actual iterations,3", File.ReadAllLines(Assert.Single(run.CsvFiles())));
+    }
+
+    [Fact]
+    public void SixtyHertzMainsAreTaken()
+    {
+        ProgramRun run = new ProgramRun("60.02", new[] { "/SINGLENPLC=0.1", "/SINGLERANGE=10", "/MAXSAMPLES=3" });
+
+        Assert.Contains("max line frequency,60.02", File.ReadAllLines(Assert.Single(run.CsvFiles())));
     }
 
     [Fact]
