@@ -125,8 +125,8 @@ namespace Anagram
             {
                 double mean = Mean();
                 // Expresses the value relative to the nominal range. For example, 1µV on the 10V
-                // range is 0.1ppm. With range 0 (auto range), this divides by zero.
-                return (mean * 1000000) / range;
+                // range is 0.1ppm. With range 0 (auto range), it is relative to 1V, i.e. in µV.
+                return (mean * 1000000) / (range == 0 ? 1 : range);
             }
 
             public double StandardDeviationInPPM()
@@ -136,9 +136,9 @@ namespace Anagram
 
                 double mean = Mean();
                 // Population variance is computed as E[x²] - mean². With many near-equal readings,
-                // rounding can make this slightly negative, and Sqrt then returns NaN.
-                double sd = Math.Sqrt((sumOfSquares / actualCount) - (mean * mean));
-                return (sd * 1000000) / range;
+                // rounding can make this slightly negative, so it is taken as no less than 0.
+                double sd = Math.Sqrt(Math.Max(0, (sumOfSquares / actualCount) - (mean * mean)));
+                return (sd * 1000000) / (range == 0 ? 1 : range);
             }
 
             public void Log(ConsoleLog log)
@@ -643,7 +643,7 @@ namespace Anagram
             finally
             {
                 // This runs even after a failure, so the summary reflects whatever results were
-                // gathered. With range 0, the ppm values are not finite.
+                // gathered. With range 0, the ppm values are relative to 1V.
                 log.Write("run time is " + elapsedSamplingTime.ToString(@"d\.hh\:mm\:ss"));
 
                 NoiseResult? logMinNoise = MinNoise();
@@ -786,8 +786,8 @@ namespace Anagram
 
         private static void MeasureNoise(int DMM, int waitTimeInMS, int noOfReadings, ref NoiseResult thisResult)
         {
-            // SINGLERANGE=0 selects auto range on the meter. The ppm figures still divide by the
-            // stored range of 0.
+            // SINGLERANGE=0 selects auto range on the meter. The ppm figures are then relative
+            // to 1V.
             if (userParameters.SINGLERANGE != null && userParameters.SINGLERANGE.Value == 0)
                 Command(DMM, "DCV AUTO", false);
             else

@@ -141,6 +141,16 @@ public class ProgramRunTests : IClassFixture<BenchRun>
     }
 
     [Fact]
+    public void AutoRangeFiguresAreFinite()
+    {
+        ProgramRun run = new ProgramRun("/SINGLENPLC=0.1", "/SINGLERANGE=0", "/MAXSAMPLES=3", "/MEAN=TRUE");
+
+        string[] rows = File.ReadAllLines(Assert.Single(run.CsvFiles())).Where(line => line.StartsWith("0V,")).ToArray();
+        Assert.Equal(2, rows.Length);
+        Assert.All(rows, row => Assert.True(double.TryParse(row.Substring(3), out double figure) && double.IsFinite(figure), row));
+    }
+
+    [Fact]
     public void LogWritesAgainAfterClose()
     {
         ConsoleLog log = new ConsoleLog();
