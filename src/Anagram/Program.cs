@@ -582,13 +582,13 @@ namespace Anagram
                         thisResult.nplc = nplc;
 
                         // This value comes from seconds per pass times the sample count, so it is
-                        // in seconds despite the name. Above 300 the samples are split into chunks
+                        // in seconds. Above 300 the samples are split into chunks
                         // of about five minutes, so results can be saved and temperature and line
                         // frequency re-read between chunks.
-                        double estimatedTotalTimeMS = Math.Ceiling(waitTimePerInstanceInSenconds * targetNoOfSamples);
+                        double estimatedTotalTimeInSeconds = Math.Ceiling(waitTimePerInstanceInSenconds * targetNoOfSamples);
                         int noOfReadingsPerIteration = targetNoOfSamples;
                         int noOfIterations = 1;
-                        if (estimatedTotalTimeMS > 300) // break down into 5 minute (300 second) iterations
+                        if (estimatedTotalTimeInSeconds > 300) // break down into 5 minute (300 second) iterations
                         {
                             // Example: with 1.8s per pass, floor(300 / 1.8) = 166 readings per
                             // chunk, and 500 samples need ceil(500 / 166) = 4 chunks.
