@@ -229,7 +229,6 @@ namespace Anagram
 
                     try
                     {
-                        string fieldType = tokenFieldType.Name;
                         // For Nullable fields the underlying type is parsed, so a value can be
                         // given but never cleared back to null.
                         if (tokenFieldType.IsGenericType && tokenFieldType.GetGenericTypeDefinition() == typeof(Nullable<>))
@@ -521,7 +520,7 @@ namespace Anagram
                 {
                     // One line cycle lasts 1/lineFrequency seconds. For example, NPLC 100 at 50Hz
                     // takes 2s. The per-pass time is the sum of these over every NPLC setting.
-                    double waitTimeInSeconds = (double)nplc / lineFrequency;
+                    double waitTimeInSeconds = nplc / lineFrequency;
                     waitTimePerInstanceInSenconds = waitTimePerInstanceInSenconds + waitTimeInSeconds;
                 }
 
@@ -559,8 +558,7 @@ namespace Anagram
                         targetNoOfSamples = noOfIterationRequired;
                 }
 
-                DateTime lastResultTime = DateTime.Now;
-                DateTime lastResultSaveTime = lastResultTime;
+                DateTime lastResultSaveTime = DateTime.Now;
 
                 samplingStartTime = DateTime.Now;
 
