@@ -451,20 +451,20 @@ namespace Anagram
                     Command(DMM, "DISP OFF,' '");
 
                 // set up NPLC options...
-                int minNPLCForType = (userParameters.NPLC0DOT001 == true) ? -3 : -2; // either 0.001 or 0.01
+                int minNPLCIndex = (userParameters.NPLC0DOT001 == true) ? -3 : -2; // either 0.001 or 0.01
                 // This default of 1 caps the sequence at NPLC 10 when both NPLC100 and NPLC1000
                 // are off.
-                int nplcIndexForNPLC100 = 1;
+                int maxNPLCIndex = 1;
                 int rangeMin = -1; // -1 is 0.1v range
                 int rangeMax = 3; // 3 is 100v range
 
                 if (userParameters.NPLC1000)
                 {
-                    nplcIndexForNPLC100 = 3;
+                    maxNPLCIndex = 3;
                 }
                 else if (userParameters.NPLC100)
                 {
-                    nplcIndexForNPLC100 = 2;
+                    maxNPLCIndex = 2;
                 }
 
                 SortedSet<double> nplcOptions = new SortedSet<double>();
@@ -474,7 +474,7 @@ namespace Anagram
                 }
                 else
                 {
-                    for (int nplcIndex = minNPLCForType; nplcIndex <= nplcIndexForNPLC100; nplcIndex++)
+                    for (int nplcIndex = minNPLCIndex; nplcIndex <= maxNPLCIndex; nplcIndex++)
                     {
                         nplcOptions.Add(Math.Pow(10, nplcIndex));
                     }
@@ -483,7 +483,7 @@ namespace Anagram
                     {
                         // The 5-variations start one decade above the minimum and are that decade
                         // divided by 2. For example, with minimum -2 they run 0.05, 0.5, 5, 50.
-                        for (int nplcIndex = minNPLCForType + 1; nplcIndex <= nplcIndexForNPLC100; nplcIndex++)
+                        for (int nplcIndex = minNPLCIndex + 1; nplcIndex <= maxNPLCIndex; nplcIndex++)
                         {
                             nplcOptions.Add(Math.Pow(10, nplcIndex) / 2);
                         }
@@ -491,7 +491,7 @@ namespace Anagram
 
                     if (userParameters.NPLC2S == true)
                     {
-                        for (int nplcIndex = minNPLCForType + 1; nplcIndex <= nplcIndexForNPLC100; nplcIndex++)
+                        for (int nplcIndex = minNPLCIndex + 1; nplcIndex <= maxNPLCIndex; nplcIndex++)
                         {
                             // Decade divided by 5 gives 0.02, 0.2, 2 and so on. SortedSet removes
                             // any values that duplicate a decade.
